@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using System.Collections.Generic;
 using Asynchrony.Net.Sockets;
 using Asynchrony.Threading;
-using libnicort;
 using libcommon;
 using libnet;
 using System.Linq;

@@ -96,7 +96,7 @@ namespace Ixrodor.Providers.P2P {
             // Encoded once and shared by every target session.
             var commands = PeerSessionWriter.CreatePacketData("BROADCAST", name, nyan, moji, tags, data, rcvt);
 
-            var packet = new Packet(commands, nodelay ? PacketFlags.Immediate : PacketFlags.None, null);
+            var packet = new Packet(commands, nodelay ? PacketFlags.NoDelay : PacketFlags.None, null);
 
             foreach (var session in GetCollection()) {
                 // The sender is skipped so a comment is not echoed back to the peer it came from.

@@ -4,7 +4,8 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using System.ComponentModel;
-using Chronos;
+using libcommon;
+using libnet;
 
 namespace Ixrodor.Providers.P2P
 {

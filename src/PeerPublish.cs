@@ -7,6 +7,9 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading;
+using libchronos;
+using libcommon;
+using libnet;
 
 namespace Ixrodor.Providers.P2P
 {

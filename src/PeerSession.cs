@@ -11,6 +11,7 @@ using Asynchrony.Net.Sockets;
 using Asynchrony.Net.Sockets.IoCompletionPorts;
 using Asynchrony.Threading;
 using Asynchrony.Workers;
+using libchronos;
 
 namespace Ixrodor.Providers.P2P
 {

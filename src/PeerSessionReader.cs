@@ -9,6 +9,7 @@ using System.Web;
 using Asynchrony.Net.Sockets;
 using Asynchrony.Threading;
 using Asynchrony.Workers;
+using libcommon;
 
 namespace Ixrodor.Providers.P2P
 {

@@ -1,4 +1,6 @@
 using System;
+using System.Runtime.CompilerServices;
+using System.Text;
 
 namespace Ixrodor.Providers.P2P
 {
@@ -27,5 +29,15 @@ namespace Ixrodor.Providers.P2P
 		public static Version VersionToWaitForFinish = new Version(1, 19);
 		public static Version MinimumVersion = new Version(1, 20);
 		public static Version VersionToAccurateDat = new Version(1, 20);
+
+		/// <summary>
+		/// The protocol's text is Shift_JIS, which .NET serves from the code-pages provider: it is
+		/// registered once, before PeerSessionReader and PeerSessionWriter first use it.
+		/// </summary>
+		[ModuleInitializer]
+		internal static void RegisterShiftJis()
+		{
+			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+		}
 	}
 }
