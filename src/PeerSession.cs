@@ -212,6 +212,7 @@ namespace Ixrodor.Providers.P2P
 
 		void SendNotifyInternal(bool sync, bool nodelay, string cmd, string[] args)
 		{
+			this.manager.FirePacketOutgoing(this, new Transaction(cmd, args));
 			var packetdata = PeerSessionWriter.CreatePacketData(cmd, args);
 			var handle = sync ? Chronos.CreateManualResetEvent(false) : null;
 			var packet = new Packet(packetdata, nodelay ? PacketFlags.NoDelay : PacketFlags.None, handle);

@@ -91,6 +91,7 @@ namespace Ixrodor.Providers.P2P.Tests
 				b.ConnectTo(a);
 				b.Sessions.Single().SendAsync("WHO");
 				Assert.Equal("directive IAM " + Assembly.GetEntryAssembly().FullName, b.Wait("directive IAM"));
+				Assert.Contains("sent WHO", b.Log);
 			}
 		}
 

@@ -45,6 +45,7 @@ namespace Ixrodor.Providers.P2P.Tests
 			Manager.OnShutdownSession += session => Log.Enqueue("shutdown");
 			Manager.OnDisconnectedSession += session => Log.Enqueue("disconnected");
 			Manager.OnPacketIncoming += (session, tr) => Log.Enqueue("packet " + tr.Command + " " + string.Join(" ", tr.RequestData));
+			Manager.OnPacketOutgoing += (session, tr) => Log.Enqueue("sent " + tr.Command);
 			Manager.OnReceiveDirective += (session, command, args) =>
 			{
 				Log.Enqueue("directive " + command + " " + string.Join(" ", args));

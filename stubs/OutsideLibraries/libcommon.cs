@@ -81,18 +81,16 @@ namespace libcommon
 	}
 
 	/// <summary>
-	/// Remembers items for a lifetime; Add tells whether an item is new.
+	/// Remembers items for a lifetime; Add tells whether an item is new. The name is for the reader.
 	/// </summary>
 	public class CacheList<T> : IDisposable
 	{
 		readonly Dictionary<T, DateTime> items = new Dictionary<T, DateTime>();
 		readonly TimeSpan lifetime;
-		public readonly string Name;
 
 		public CacheList(TimeSpan lifetime, string name)
 		{
 			this.lifetime = lifetime;
-			this.Name = name;
 		}
 
 		public bool Add(T item)
