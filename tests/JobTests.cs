@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -42,6 +43,23 @@ namespace Ixrodor.Providers.P2P.Tests
 				Assert.Equal(a.EndPoint, b.Manager.GetRemoteEndPoints().Single());
 				Assert.EndsWith("(P)", a.Status()["p2p:node#1"]);
 				Assert.EndsWith("(A)", b.Status()["p2p:node#1"]);
+			}
+		}
+
+		[Fact]
+		public void NodeShutsDownWithItsSessions()
+		{
+			using (var a = new Node(true))
+			using (var b = new Node(false))
+			{
+				b.ConnectTo(a);
+				var stopped = new ManualResetEventSlim();
+				a.Manager.ShutdownCompleted += worker => stopped.Set();
+
+				a.Manager.ShutdownAsync();
+				Assert.True(stopped.Wait(TimeSpan.FromSeconds(10)));
+				b.Wait("disconnected");
+				Assert.Throws<SocketException>(() => Node.Raw(a.Port.Value));
 			}
 		}
 
@@ -149,17 +167,25 @@ namespace Ixrodor.Providers.P2P.Tests
 		{
 			using (var a = new Node(true))
 			using (var b = new Node(false))
+			using (var c = new Node(false))
 			{
 				b.ConnectTo(a);
+				c.ConnectTo(a);
 				var k1 = new ArticleKey(Node.Board, "1");
 				var k2 = new ArticleKey(Node.Board, "2");
+				// The same article on another host shares the crawler, and keeps its own key.
+				var mirrored = new ArticleKey(new BoardKey("mirror.example", "news"), "1");
 
 				b.Manager.Subscribe(new[] { k1, k2 });
-				Node.Until(() => a.Status().ToArray().Count(p => p.Key.StartsWith("p2p:cond:") && p.Value == "1") == 2);
+				c.Manager.Subscribe(new[] { mirrored });
+				Node.Until(() => a.Status().GetValueOrDefault("p2p:cond:1") == "2" && a.Status().GetValueOrDefault("p2p:cond:2") == "1");
 				a.Manager.Broadcast(null, k1, CommentAt(Time, Time.AddSeconds(3.5)), false);
 				Assert.Equal("delay " + k1 + " " + 3.5, b.Wait("delay"));
+				Assert.Equal("delay " + mirrored + " " + 3.5, c.Wait("delay"));
 
 				b.Manager.Subscribe(new[] { k2 });
+				Node.Until(() => a.Status().GetValueOrDefault("p2p:cond:1") == "1");
+				c.Manager.DisconnectAll(false);
 				Node.Until(() => !a.Status().ContainsKey("p2p:cond:1"));
 				Assert.Equal("1", a.Status()["p2p:cond:2"]);
 

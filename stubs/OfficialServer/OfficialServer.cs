@@ -22,10 +22,10 @@ namespace OfficialServer
 			listener.Start();
 		}
 
-		/// <summary>Serves on the prefix given, by default http://127.0.0.1:8080/.</summary>
+		/// <summary>Serves on the URL prefix given, such as http://127.0.0.1:8080/.</summary>
 		public static void Main(string[] args)
 		{
-			var server = new OfficialServer(args.Length > 0 ? args[0] : "http://127.0.0.1:8080/");
+			var server = new OfficialServer(args[0]);
 			Console.WriteLine("official server stand-in on {0}", string.Join(" ", server.listener.Prefixes));
 			server.Run();
 		}
