@@ -46,6 +46,7 @@ namespace Ixrodor.Providers.P2P {
                 // nothing.
                 cc.Socket = null;
                 cc.Handle = null;
+                cc.Signal.Dispose();
                 cc.Signal = null;
             }
 

@@ -65,9 +65,9 @@ namespace Ixrodor.Providers.P2P {
         }
 
         public int CompareTo(NodeInfo other) {
-            // Yields 0 when this entry is newer, 1 when equal and 2 when older, so the result is
-            // never negative.
-            return 1 - UpdatedTime.CompareTo(other.UpdatedTime);
+            // Negative when this entry is newer, zero when equal and positive when older, so the
+            // newest sort first.
+            return other.UpdatedTime.CompareTo(UpdatedTime);
         }
 
         public static NodeInfo Parse(string text) {

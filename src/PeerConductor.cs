@@ -99,7 +99,9 @@ namespace Ixrodor.Providers.P2P {
                     continue;
                 }
 
-                crawlers.Remove(crawlerId);
+                lock (crawlers) {
+                    crawlers.Remove(crawlerId);
+                }
                 removingCrawler.ShutdownAsync();
 
                 continue;
@@ -122,7 +124,9 @@ namespace Ixrodor.Providers.P2P {
                         continue;
                     }
 
-                    crawlers[crawlerId] = existingCrawler;
+                    lock (crawlers) {
+                        crawlers[crawlerId] = existingCrawler;
+                    }
 
                     // Each started crawler is counted as a task, matched by the decrement when its
                     // shutdown completes.
@@ -148,7 +152,9 @@ namespace Ixrodor.Providers.P2P {
                 pair.Value.ShutdownAsync();
             }
 
-            crawlers.Clear();
+            lock (crawlers) {
+                crawlers.Clear();
+            }
 
             base.ShutdownProcessing();
         }
@@ -167,7 +173,10 @@ namespace Ixrodor.Providers.P2P {
 
         internal void NotifyDelay(ArticleKey articleKey, TimeSpan delay) {
             PeerCrawler crawler;
-            if (crawlers.TryGetValue(articleKey, out crawler)) {
+            lock (crawlers) {
+                crawlers.TryGetValue(articleKey, out crawler);
+            }
+            if (crawler != null) {
                 crawler.NotifyDelay(delay);
             }
         }

@@ -56,7 +56,7 @@ namespace Ixrodor.Providers.P2P
 			{
 				var subscriber = pair.Value;
 				if (subscriber.Session.ProtocolVersion >= Protocol.VersionToFeedbackDelay)
-					subscriber.Session.SendNotify("DELAY", subscriber.Key.ToString(), delay.TotalSeconds.ToString());
+					subscriber.Session.SendNotify("DELAY", subscriber.Key.ToString(), delay.TotalSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture));
 			}
 		}
 	}

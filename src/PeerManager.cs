@@ -327,17 +327,18 @@ namespace Ixrodor.Providers.P2P
 					ArticleKey[] subscriptions = tr.RequestData.Select(
 						url => ArticleKey.Parse(url)
 					).ToArray();
-					this.conductor.UpdateSubscriptions(session, subscriptions);
+					if (this.conductor != null)
+						this.conductor.UpdateSubscriptions(session, subscriptions);
 					break;
 
 				case "DELAY":
 					// DELAY needs an article key and a number of seconds. The number is parsed
-					// with the current culture.
+					// with the invariant culture, as PeerCrawler writes it.
 					if (tr.RequestData.Length < 2)
 						break;
 					ArticleKey e_url = ArticleKey.Parse(tr.RequestData[0]);
 					double delay;
-					if (!double.TryParse(tr.RequestData[1], out delay))
+					if (!double.TryParse(tr.RequestData[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out delay))
 						break;
 					this.FireDelayFeedback(e_url, TimeSpan.FromSeconds(delay));
 					break;

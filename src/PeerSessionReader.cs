@@ -100,6 +100,7 @@ namespace Ixrodor.Providers.P2P
 		protected override void DestroyImmediately()
 		{
 			this.processArgs.handle.Unregister(this.signal);
+			this.signal.Dispose();
 			this.processArgs.reader = null;
 			this.timeoutArgs.reader = null;
 			this.textbuf.Clear();

@@ -47,6 +47,7 @@ namespace Ixrodor.Providers.P2P.Tests
 			var nodes = new[] { old, recent };
 			Array.Sort(nodes);
 			Assert.Equal(new[] { recent, old }, nodes);
+			Assert.Equal(0, old.CompareTo(new NodeInfo(recent.EndPoint, old.UpdatedTime)));
 
 			var same = new NodeInfo(endpoint);
 			Assert.Equal(old, same);
