@@ -84,19 +84,19 @@ namespace Ixrodor.Providers.P2P {
             if (comment.Time.Kind != DateTimeKind.Utc) {
                 throw new ArgumentException("comment.Time.Kind is not UTC", "comment");
             }
-            var name = articleKey.ToString();
-            var nyan = comment.Number.ToString();
+            var url = articleKey.ToString();
+            var number = comment.Number.ToString();
             // "FFF" drops trailing zero fractions; for example, 12:00:00.500 is written as
             // "12:00:00.5".
-            var moji = comment.Time.ToInvariantString("yyyy/MM/dd HH:mm:ss.FFF");
-            var tags = string.Join(Environment.NewLine, comment.Body);
+            var time = comment.Time.ToInvariantString("yyyy/MM/dd HH:mm:ss.FFF");
+            var body = string.Join(Environment.NewLine, comment.Body);
             var data = string.Join(Environment.NewLine, comment.Data);
-            var rcvt = comment.ServerTime.ToInvariantString("yyyy/MM/dd HH:mm:ss.FFF");
+            var serverTime = comment.ServerTime.ToInvariantString("yyyy/MM/dd HH:mm:ss.FFF");
 
             // Encoded once and shared by every target session.
-            var commands = PeerSessionWriter.CreatePacketData("BROADCAST", name, nyan, moji, tags, data, rcvt);
+            var packetData = PeerSessionWriter.CreatePacketData("BROADCAST", url, number, time, body, data, serverTime);
 
-            var packet = new Packet(commands, nodelay ? PacketFlags.NoDelay : PacketFlags.None, null);
+            var packet = new Packet(packetData, nodelay ? PacketFlags.NoDelay : PacketFlags.None, null);
 
             foreach (var session in GetCollection()) {
                 // The sender is skipped so a comment is not echoed back to the peer it came from.
