@@ -22,7 +22,7 @@ namespace Ixrodor.Providers.P2P
 		public static int ActiveSessionCount = 0;
 
 		/// <summary>
-		/// This is static, so one screen name gets product relays limited for one minute across all
+		/// This is static, so one associate tag gets product relays limited for one minute across all
 		/// boards.
 		/// </summary>
 		private static readonly CacheList<string> AdvUserCache =
@@ -346,33 +346,33 @@ namespace Ixrodor.Providers.P2P
 				case "PRODUCTADV":
 					if (tr.RequestData.Length < 8)
 						break;
-					String id_type = tr.RequestData[0];
-					String id_code = tr.RequestData[1];
-					String tracking_id = tr.RequestData[2];
-					String screen_name = tr.RequestData[3];
-					String adv_comment = tr.RequestData[4];
-					ArticleKey[] ba = tr.RequestData[5].Split(new char[]{','}).Select(
+					String advId = tr.RequestData[0];
+					String idType = tr.RequestData[1];
+					String productId = tr.RequestData[2];
+					String associateTag = tr.RequestData[3];
+					String nodeAssociateTag = tr.RequestData[4];
+					ArticleKey[] bindings = tr.RequestData[5].Split(new char[]{','}).Select(
 						value => new ArticleKey(this.BoardKey, value)
 					).ToArray();
-					String ssize = tr.RequestData[6].Trim();
-					String asin_ex = tr.RequestData[7].Trim();
+					String screenName = tr.RequestData[6].Trim();
+					String userComment = tr.RequestData[7].Trim();
 
 					// The first field is cached for three minutes. A repeat within that time
 					// returns straight away, with no event and no relay.
-					if (!this.productCache.Add(id_type))
+					if (!this.productCache.Add(advId))
 						return;
 
 					int delivery = 0;
-					// An empty screen name is always relayed. Otherwise a screen name is relayed
-					// at most once per minute.
-					if (String.IsNullOrEmpty(screen_name) || AdvUserCache.Add(screen_name, false))
+					// An empty associate tag is always relayed. Otherwise an associate tag is
+					// relayed at most once per minute.
+					if (String.IsNullOrEmpty(associateTag) || AdvUserCache.Add(associateTag, false))
 					{
-						delivery = this.collection.AdvertiseProduct(id_type, id_code, tracking_id, screen_name, ssize, asin_ex, ba, null);
+						delivery = this.collection.AdvertiseProduct(advId, idType, productId, associateTag, screenName, userComment, bindings, null);
 						// The delivery count is reduced by one but never goes below zero.
 						if (delivery > 0)
 							delivery--;
 					}
-					this.FireAdvertiseProduct(session, id_code, tracking_id, screen_name, ssize, asin_ex, adv_comment, ba, delivery);
+					this.FireAdvertiseProduct(session, idType, productId, associateTag, screenName, userComment, nodeAssociateTag, bindings, delivery);
 					break;
 
 				case "CONFIGURE":
