@@ -77,14 +77,14 @@ namespace Ixrodor.Providers.P2P {
 
         protected override void ProcessTask(SubscriptionInfo task) {
             var session = task.Session;
-            var oldinfollow = task.Articles;
+            var subscriptions = task.Articles;
 
             // Diffs the old and new sets first; Subscriptions is replaced before any crawler
             // changes.
-            var removings = session.Subscriptions.Except(oldinfollow).ToArray();
-            var appendings = oldinfollow.Except(session.Subscriptions).ToArray();
+            var removings = session.Subscriptions.Except(subscriptions).ToArray();
+            var appendings = subscriptions.Except(session.Subscriptions).ToArray();
 
-            session.Subscriptions = oldinfollow;
+            session.Subscriptions = subscriptions;
 
             foreach (var crawlerId in removings) {
                 PeerCrawler removingCrawler;
@@ -103,8 +103,6 @@ namespace Ixrodor.Providers.P2P {
                     crawlers.Remove(crawlerId);
                 }
                 removingCrawler.ShutdownAsync();
-
-                continue;
             }
 
             foreach (var crawlerId in appendings) {
@@ -135,8 +133,6 @@ namespace Ixrodor.Providers.P2P {
 
                 existingCrawler.Join(session, crawlerId);
             }
-
-            return;
         }
 
         void crawler_ShutdownCompleted(Asynchrony.Workers.AsyncWorker sender) {
