@@ -26,28 +26,28 @@ namespace Ixrodor.Providers.P2P {
         public static readonly WaitOrTimerCallback CallbackOnTimeout = OnTimeout;
 
         static void OnTimeout(object state, bool timedOut) {
-            var cc = (HandshakeArgs)state;
+            var args = (HandshakeArgs)state;
 
-            var socket = cc.Socket;
+            var socket = args.Socket;
 
             try {
                 // The callback can run before RegisterWatch has stored the handle, so it spins
                 // until the assignment becomes visible.
-                while (cc.Handle == null) {
+                while (args.Handle == null) {
                     Thread.Yield();
                 }
 
-                cc.Handle.Unregister(cc.Signal);
+                args.Handle.Unregister(args.Signal);
             }
             catch (Exception) {
             }
             finally {
                 // Fields are cleared in finally so a later Complete finds no signal and does
                 // nothing.
-                cc.Socket = null;
-                cc.Handle = null;
-                cc.Signal.Dispose();
-                cc.Signal = null;
+                args.Socket = null;
+                args.Handle = null;
+                args.Signal.Dispose();
+                args.Signal = null;
             }
 
             // Only a real timeout closes the socket; a signalled completion just unregisters the
