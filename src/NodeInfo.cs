@@ -60,8 +60,7 @@ namespace Ixrodor.Providers.P2P {
         }
 
         public string Serialize(PeerSession session) {
-            var time = UpdatedTime;
-            return NetUtility.Serialize(EndPoint) + "%" + Utility.Serialize(time);
+            return NetUtility.Serialize(EndPoint) + "%" + Utility.Serialize(UpdatedTime);
         }
 
         public int CompareTo(NodeInfo other) {

@@ -220,16 +220,14 @@ namespace Ixrodor.Providers.P2P
 			stream.Close();
 			writer.Dispose();
 			stream.Dispose();
-			writer = null;
-			stream = null;
 			return data;
 		}
 
 		void SendPacket(Packet task)
 		{
-			var pack = session.ProtocolVersion >= Protocol.VersionToNoTransactionId ? 5 : 0;
-			var size = task.Data.Length - pack;
-			if (client.SendSynchronously(task.Data, pack, size,
+			var offset = session.ProtocolVersion >= Protocol.VersionToNoTransactionId ? 5 : 0;
+			var size = task.Data.Length - offset;
+			if (client.SendSynchronously(task.Data, offset, size,
 				task.Flags.HasFlag(PacketFlags.NoDelay)) != size)
 			{
 				failed = true;

@@ -11,7 +11,7 @@ namespace Ixrodor.Providers.P2P
 		public const int VERSION_MINOR = 20;
 
 		/// <summary>現在の P2P プロトコルバージョンです。</summary>
-		public static readonly Version CurrentVersion = new Version(1, 20);
+		public static readonly Version CurrentVersion = new Version(VERSION_MAJOR, VERSION_MINOR);
 		/// <summary>内部の通信ソフトでの Handshake 用のプロトコルバージョン</summary>
 		public static readonly byte[] VERSION_DATA = new byte[] { VERSION_MAJOR, VERSION_MINOR };
 
